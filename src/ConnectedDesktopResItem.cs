@@ -1,0 +1,20 @@
+using Wire = InternalCDXAPI;
+
+namespace ConnectedDesktopDB
+{
+    /// <summary>
+    /// Maps a ConnectedDesktop item to a resource item
+    /// </summary>
+    internal class ConnectedDesktopResItem
+    {
+        /// <summary>
+        /// Item may be null; callers check m_item rather than the wrapper to detect a missing file.
+        /// </summary>
+        public ConnectedDesktopResItem(InternalCDXAPI.Item item)
+        {
+            m_item = item;
+        }
+
+        public Wire.Item m_item { get; }
+    }
+} // end namespace
