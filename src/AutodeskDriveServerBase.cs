@@ -655,16 +655,20 @@ namespace ConnectedDesktopDB
                     content.SetIsDownloaded(false);
                     ResourceItemStatus resItemStatus = resourceref.ResStatus;
 
-                    // Both statuses mean a download took place. Only OutOfDate also replaces the
-                    // reference and marks success, because an up-to-date item keeps its reference.
+                    // Both statuses mean a download took place and mark success. Only OutOfDate
+                    // also replaces the reference, because an up-to-date item keeps its reference.
                     if (resItemStatus == ResourceItemStatus.OutOfDate || resItemStatus == ResourceItemStatus.UpToDateButDownload)
                     {
                         content.SetIsDownloaded(true);
+                        content.LoadStatus = ExternalResourceLoadStatus.Success;
                         if (resItemStatus == ResourceItemStatus.OutOfDate)
                         {
                             data.SetExternalResourceReference(resourceref.ResRef);
-                            content.LoadStatus = ExternalResourceLoadStatus.Success;
                         }
+                    }
+                    else if (resItemStatus == ResourceItemStatus.UpToDate)
+                    {
+                        content.LoadStatus = ExternalResourceLoadStatus.ResourceAlreadyCurrent;
                     }
                     else if (resourceref.ResStatus == ResourceItemStatus.FailToKnow)
                     {
@@ -693,7 +697,7 @@ namespace ConnectedDesktopDB
                         LoadReqId = data.GetLoadRequestId(),
                         ResRef = data.GetExternalResourceReference(),
                         ResType = data.ExternalResourceType,
-                        ResStatus = ResourceItemStatus.UpToDate
+                        ResStatus = ResourceItemStatus.FailToKnow
                     });
                 }
 
