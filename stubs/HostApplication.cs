@@ -92,16 +92,13 @@ namespace Autodesk.Revit.DB.ExternalService
 
         public static ExternalService GetService(ExternalServiceId serviceId)
         {
-            lock (s_services)
+            ExternalService service;
+            if (!s_services.TryGetValue(serviceId.Guid, out service))
             {
-                ExternalService service;
-                if (!s_services.TryGetValue(serviceId.Guid, out service))
-                {
-                    service = new ExternalService();
-                    s_services[serviceId.Guid] = service;
-                }
-                return service;
+                service = new ExternalService();
+                s_services[serviceId.Guid] = service;
             }
+            return service;
         }
     }
 

@@ -96,6 +96,7 @@ namespace ConnectedDesktopDB.Tests
             Assert.NotEqual(oldVersion, requests[0].GetExternalResourceReference().Version);
             Assert.Equal(requests[0].GetExternalResourceReference().Version, contents[0].Version);
             Assert.Equal("changed on the server", File.ReadAllText(Host.Workspace("batch/old.dwg")));
+            Assert.Equal(Host.Workspace("batch/old.dwg"), Host.Local(((LinkLoadContent)contents[0]).LinkDataPath.UserVisiblePath));
 
             Assert.Equal(ExternalResourceLoadStatus.ResourceAlreadyCurrent, contents[1].LoadStatus);
             Assert.False(contents[1].IsDownloaded);
