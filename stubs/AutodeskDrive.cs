@@ -136,6 +136,11 @@ namespace AutodeskDrive.API.Proxies
             }
         }
 
+        private static Guid DriveId(string name)
+        {
+            return StableGuid("drive:" + name);
+        }
+
         private static string PermanentId(string name, string relativePath)
         {
             return StableGuid("item:" + name + "/" + relativePath).ToString();
@@ -161,7 +166,7 @@ namespace AutodeskDrive.API.Proxies
             return new Item
             {
                 Id = new ItemId { Data = name + "/" + relativePath },
-                DataSourceId = StableGuid("drive:" + name),
+                DataSourceId = DriveId(name),
                 RelativePath = relativePath,
                 IsOnServer = onServer,
                 LastModifiedDate = onServer ? ToMicroseconds(File.GetLastWriteTime(serverCopy)) : File.GetLastWriteTime(workspaceCopy)
@@ -200,7 +205,7 @@ namespace AutodeskDrive.API.Proxies
             string root = Root();
             return DriveNames(root).Select(name => new DataSourceInstance
             {
-                Id = StableGuid("drive:" + name),
+                Id = DriveId(name),
                 Name = name,
                 DataSourceType = LocalDriveType,
                 WorkspaceLocation = WorkspaceFolder(root, name)
