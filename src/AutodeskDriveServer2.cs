@@ -75,9 +75,12 @@ namespace ConnectedDesktopDB
             var tokens = journalPath.Split(new string[] { "://" }, StringSplitOptions.None);
             var relativePath = tokens[1];
             string dataSourceName = tokens[0];
+            DataSourceInstance dataSource = AutodeskDriveAPIWrapper.GetDataSourceInstanceByName(dataSourceName);
+            if (dataSource == null)
+                return string.Empty;
 
             return PathUtils.UseDirectorySeparators(
-                GetFullPathByRelativePath(AutodeskDriveAPIWrapper.GetDataSourceInstanceByName(dataSourceName).Id, relativePath));
+                GetFullPathByRelativePath(dataSource.Id, relativePath));
         }
 
         internal override string GetFullPathByRelativePath(Guid dsiGuid, string relativePath)
@@ -307,12 +310,13 @@ namespace ConnectedDesktopDB
         internal override Dictionary<string, string> GetReferenceMapFromFullPath(string fullPath)
         {
             AutodeskDriveItem item = GetItemForSerializationFromFullPath(fullPath);
+            // An item without a permanent id falls back to a path reference like one not found.
+            string permanentId = IsNullItem(item) ? null : GetGuidFromItem(item);
             Dictionary<string, string> map = new Dictionary<string, string>();
-            if (!IsNullItem(item))
+            if (permanentId != null)
             {
                 map["CDX_TYPE"] = "CDX_FILE_ID";
-                // GetGuidFromItem can return null, which would store a null id under CDX_FILE_ID.
-                map["CDX_FILE_ID"] = GetGuidFromItem(item);
+                map["CDX_FILE_ID"] = permanentId;
             }
             else
             {

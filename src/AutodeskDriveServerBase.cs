@@ -263,7 +263,7 @@ namespace ConnectedDesktopDB
             // This indexer throws KeyNotFoundException for an unsupported type. The comparison
             // ignores case, so ".DWG" matches ".dwg".
             return Array.Exists(m_supportedTypes[resourceType].Extensions, 
-                ext => string.Equals(ext, extension, StringComparison.CurrentCultureIgnoreCase));
+                ext => string.Equals(ext, extension, StringComparison.OrdinalIgnoreCase));
         }
 
         private LoadResourceFunc GetLoadResourceFuncForResourceType(ExternalResourceType resourceType)

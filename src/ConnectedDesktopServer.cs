@@ -35,7 +35,7 @@ namespace ConnectedDesktopDB
 
         internal override string GetInSessionPathFromItem(ConnectedDesktopResItem item)
         {
-            string relativePath = item != null ? item.m_item.RelativePath : "";
+            string relativePath = !IsNullItem(item) ? item.m_item.RelativePath : "";
             return ServerName + "://" + relativePath;
         }
 

@@ -62,6 +62,7 @@ namespace ConnectedDesktopDB.Tests
             var reference = Host.Link(server, path, Types.CADLink);
             Assert.Equal("CDX_FILE_ID", reference.GetReferenceInformation()["CDX_TYPE"]);
             Assert.Equal("Autodesk Drive://site/plan.dwg", reference.InSessionPath);
+            Assert.Equal("Autodesk Drive://", ((ConnectedDesktopServer)server).GetInSessionPathFromItem(new ConnectedDesktopResItem(null)));
 
             var content = (LinkLoadContent)Host.Load(server, Types.CADLink, reference, new LinkLoadContent());
             Assert.Equal(ExternalResourceLoadStatus.Success, content.LoadStatus);
