@@ -1,5 +1,3 @@
-using Wire = InternalCDXAPI;
-
 namespace ConnectedDesktopDB
 {
     /// <summary>
@@ -15,6 +13,6 @@ namespace ConnectedDesktopDB
             m_item = item;
         }
 
-        public Wire.Item m_item { get; }
+        public InternalCDXAPI.Item m_item { get; }
     }
 } // end namespace
