@@ -56,8 +56,8 @@ namespace ConnectedDesktopDB
 
             // The data source's name, not its location, becomes the prefix; without a matching
             // source no session path is produced.
-            string dataSourceLocation = AutodeskDriveAPIWrapper.GetDataSourceInstanceById(item.m_item.DataSourceId)?.Name;
-            if (string.IsNullOrEmpty(dataSourceLocation))
+            string dataSourceName = AutodeskDriveAPIWrapper.GetDataSourceInstanceById(item.m_item.DataSourceId)?.Name;
+            if (string.IsNullOrEmpty(dataSourceName))
                 return string.Empty;
 
             string relativePath = PathUtils.UseAltSeparators(item.m_item.RelativePath);
@@ -65,9 +65,9 @@ namespace ConnectedDesktopDB
             // Session path has AutodeskDrive:// prefix ahead of the relative path.  This allows
             // it to be unique across different servers.
             // e.g. AutodeskDrive://Myworkspace/Projects/Model.rvt
-            // "AutodeskDrive" == dataSourceLocation
+            // "AutodeskDrive" == dataSourceName
             // "Projects/Model.rvt == RelativePath
-            return dataSourceLocation + "://" + relativePath;
+            return dataSourceName + "://" + relativePath;
         }
 
         public override string GetFullPathFromJournalPath(string journalPath)
@@ -201,13 +201,13 @@ namespace ConnectedDesktopDB
             {
                 if (item != null && resourceRefData != null)
                 {
-                    var revitItem = new AutodeskDriveItem(item);
+                    var driveItem = new AutodeskDriveItem(item);
                     // The server path is written back into the reference data before the pair is
                     // handed to the base class.
-                    resourceRefData.FilePath = BuildFullServerPath(revitItem);
+                    resourceRefData.FilePath = BuildFullServerPath(driveItem);
                     listOut.Add(new ItemAndRef()
                     {
-                        Item = revitItem,
+                        Item = driveItem,
                         Ref = resourceRefData
                     });
                 }

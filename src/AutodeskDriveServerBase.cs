@@ -954,11 +954,11 @@ namespace ConnectedDesktopDB
             {
                 // If the drive API fails, the reference still gets built with an empty version and
                 // an in-session path made from the local path.
-                string noDwgLocalPath = ServerName + "://" + PathUtils.UseAltSeparators(fullPath);
+                string inSessionPath = ServerName + "://" + PathUtils.UseAltSeparators(fullPath);
                 return new ExternalResourceReference(GetServerId(),
                                            GetReferenceMapFromFullPath(fullPath),
                                            "",
-                                           noDwgLocalPath);
+                                           inSessionPath);
             }
         }
 
