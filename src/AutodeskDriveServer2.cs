@@ -280,10 +280,7 @@ namespace ConnectedDesktopDB
         }
         internal static string GetGuidFromItem(AutodeskDriveItem item)
         {
-            string permanentId = AutodeskDriveAPIWrapper.GetPermanentIdByItem(item.m_item);
-            if (permanentId != null)
-                return permanentId;
-            return null;
+            return AutodeskDriveAPIWrapper.GetPermanentIdByItem(item.m_item);
         }
 
         internal AutodeskDriveItem GetItemForSerializationFromFullPath(string fullPath)

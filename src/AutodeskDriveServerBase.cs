@@ -686,7 +686,7 @@ namespace ConnectedDesktopDB
 
         public void PreProcessResources(IList<ExternalResourceLoadData> loadData)
         {
-            List<Tuple<ExternalResourceLoadData, string>> tuples = new List<Tuple<ExternalResourceLoadData, string>>(); ;
+            List<Tuple<ExternalResourceLoadData, string>> tuples = new List<Tuple<ExternalResourceLoadData, string>>();
             try
             {
                 List<ResourceRefData> loadReqIdERRs = new List<ResourceRefData>();
@@ -1119,10 +1119,10 @@ namespace ConnectedDesktopDB
             RevitLinkOperations revitLinkOps = extensions.GetRevitLinkOperations();
             // Revit links get both callbacks, but CAD links get only the shared-coordinates
             // callback, which does nothing.
-            revitLinkOps.SetGetLocalPathForOpenCallback(new AutodeskDriveServerBase<T, S>.ConnectedDesktopDBLinkPathForOpen(this));
-            revitLinkOps.SetOnLocalLinkSharedCoordinatesSavedCallback(new AutodeskDriveServerBase<T, S>.ConnectedDesktopDBSharedCoordinatesSaved());
+            revitLinkOps.SetGetLocalPathForOpenCallback(new ConnectedDesktopDBLinkPathForOpen(this));
+            revitLinkOps.SetOnLocalLinkSharedCoordinatesSavedCallback(new ConnectedDesktopDBSharedCoordinatesSaved());
             CADLinkOperations cadLinkOps = extensions.GetCADLinkOperations();
-            cadLinkOps.SetOnLocalLinkSharedCoordinatesSavedCallback(new AutodeskDriveServerBase<T, S>.ConnectedDesktopDBSharedCoordinatesSaved());
+            cadLinkOps.SetOnLocalLinkSharedCoordinatesSavedCallback(new ConnectedDesktopDBSharedCoordinatesSaved());
         }
     }
 }

@@ -89,9 +89,7 @@ namespace ConnectedDesktopDB
                 }
                 else if (refType == "CDX_FILE_PATH")
                 {
-                    {
-                        return new ConnectedDesktopResItem(CDXImitationAPI.GetItemByFullPath(refInfo["CDX_FILE_PATH"]));
-                    }
+                    return new ConnectedDesktopResItem(CDXImitationAPI.GetItemByFullPath(refInfo["CDX_FILE_PATH"]));
                 }
             }
             catch (ConnectedDesktopNotInstalledException)

@@ -49,7 +49,7 @@ namespace ConnectedDesktopDB
             // turns the test server on. Values longer than 254 characters are truncated.
             GetPrivateProfileString("ConnectedDesktopServer", "EnableTestedConnectedDesktopServer", "", resultBuf, size, path);
 
-            return resultBuf.ToString() == "1" ? true : false;
+            return resultBuf.ToString() == "1";
         }
         /// <summary>
         /// returns true if pinned Login to A360 is on and there is a cached A360 account
